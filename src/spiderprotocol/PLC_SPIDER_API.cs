@@ -1,4 +1,3 @@
-using comPort;
 using System;
 using System.Threading;
 
