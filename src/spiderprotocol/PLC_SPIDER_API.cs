@@ -389,7 +389,7 @@ namespace spiderprotocol
 
 
                 lowlevel.SetValue(PLK_address.PLK,
-                    PLK_address.reg_addressField, 4, ptr);
+                    PLK_address.PLK, PLK_address.reg_addressField, ptr);
 
             }
             catch (Exception excp)
@@ -1138,7 +1138,7 @@ namespace spiderprotocol
 
 
                 lowlevel.SetValue(PLC_SPIDER_API.PLK_address.PLK,
-                    varAddress, 4, ptr);
+                    PLC_SPIDER_API.PLK_address.PLK, varAddress, ptr);
             }
             catch (Exception excp)
             {
@@ -1174,7 +1174,7 @@ namespace spiderprotocol
                 ptr[0][2] = tmp;
 
                 lowlevel.SetValue(PLC_SPIDER_API.PLK_address.PLK,
-                    varAddress, 4, ptr);
+                    PLC_SPIDER_API.PLK_address.PLK, varAddress, ptr);
 
             }
             catch (Exception excp)
