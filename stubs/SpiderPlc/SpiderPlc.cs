@@ -223,9 +223,9 @@ namespace SpiderPlc
             {
                 Unslip unslip = new Unslip();
                 byte[] buffer = new byte[1024];
-                while (true)
+                int length;
+                while ((length = Read(port, buffer)) > 0)
                 {
-                    int length = port.Read(buffer, 0, buffer.Length);
                     for (int i = 0; i < length; i++)
                     {
                         byte[] pack = unslip.Add(buffer[i]);
@@ -237,6 +237,19 @@ namespace SpiderPlc
                     }
                 }
             }) { IsBackground = true }.Start();
+        }
+
+        //Чтение из последовательного устройства; 0, когда другой конец закрыт
+        static int Read(FileStream port, byte[] buffer)
+        {
+            try
+            {
+                return port.Read(buffer, 0, buffer.Length);
+            }
+            catch (IOException)
+            {
+                return 0;
+            }
         }
     }
 }
