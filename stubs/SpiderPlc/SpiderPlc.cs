@@ -20,7 +20,7 @@ namespace SpiderPlc
         const int maxPackData = 128;   //Данных в одном пакете ответа, не более
 
         byte[] password;
-        byte[] publicCode = new byte[0];
+        byte[] publicCode = RandomNumberGenerator.GetBytes(32);
         bool session;
         Dictionary<int, byte[]> memory = new Dictionary<int, byte[]>();   //(DA, FA) -> значение
         Dictionary<int, List<byte>> pending = new Dictionary<int, List<byte>>();
@@ -110,8 +110,6 @@ namespace SpiderPlc
         //MD5 от (пароль[i] + код[i]) с последним выданным публичным кодом
         byte[] SessionKey()
         {
-            if (publicCode.Length < password.Length)
-                return null;
             byte[] data = new byte[password.Length];
             for (int i = 0; i < password.Length; i++)
                 data[i] = (byte)(password[i] + publicCode[i]);

@@ -47,6 +47,16 @@ namespace spiderprotocol.Tests
         }
 
         [Fact]
+        public void NoDeviceListening_GivesMinusOneAndTheDriversError()
+        {
+            PLC_SPIDER_API plc = Connect();
+            plc.PlcIpPort = 5029;
+
+            Assert.Equal(-1, plc.GetSpiderIntVar(100));
+            Assert.Equal("DRIVER: Нет данных для чтения (код ошибки: 1.13)", plc.ErrorMessage);
+        }
+
+        [Fact]
         public void Session_WrongPasswordAsksChangePasswordMethodForTheRightOne()
         {
             PLC_SPIDER_API plc = Connect(withPassword: "wrong");
