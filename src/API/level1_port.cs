@@ -231,6 +231,8 @@ namespace spiderprotocol
                                 clientSocket.Close();
                             }
                         }
+                        if (bExit)
+                            throw new Exception("PORT: Ошибка приема данных, таймаут истек (код ошибки: 1.3)");
 
                         packetNumber++;
                     } while ((packetNumber <= packetCount) && (!bExit));
@@ -306,6 +308,8 @@ namespace spiderprotocol
                         }
                         catch
                         {
+                            if (i == PLC_SPIDER_API._PlcNumberTryConnection - 1)
+                                throw new Exception("PORT: Ошибка приема данных, таймаут истек (код ошибки: 1.3)");
                         }
                         finally
                         {

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using SpiderPlc;
@@ -47,13 +48,13 @@ namespace spiderprotocol.Tests
         }
 
         [Fact]
-        public void NoDeviceListening_GivesMinusOneAndTheDriversError()
+        public void NoDeviceListening_GivesMinusOneAndThePortsTimeoutError()
         {
             PLC_SPIDER_API plc = Connect();
             plc.PlcIpPort = 5029;
 
             Assert.Equal(-1, plc.GetSpiderIntVar(100));
-            Assert.Equal("DRIVER: Нет данных для чтения (код ошибки: 1.13)", plc.ErrorMessage);
+            Assert.Equal("PORT: Ошибка приема данных, таймаут истек (код ошибки: 1.3)", plc.ErrorMessage);
         }
 
         [Fact]
@@ -221,6 +222,24 @@ namespace spiderprotocol.Tests
             Assert.False(plc.SetConfig(sent + ".missing"));
             Assert.StartsWith("DRIVER: Ошибка доступа к файлу (код ошибки: 1.15)", plc.ErrorMessage);
             plc.Close();
+
+            // A link that loses the requests for a file's 2nd packet: the read fails with the port's error
+            UdpClient link = new UdpClient(new IPEndPoint(IPAddress.Loopback, 5042));
+            new Thread(() =>
+            {
+                IPEndPoint from = null;
+                while (true)
+                {
+                    byte[] datagram = link.Receive(ref from);
+                    if (from.Port == 5040 || datagram[8] * 256 + datagram[9] != 2)
+                        link.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, from.Port == 5040 ? 5041 : 5040));
+                }
+            }) { IsBackground = true }.Start();
+            PLC_SPIDER_API lossy = Connect();
+            lossy.PlcIpPort = 5042;
+            Assert.False(lossy.GetConfig(received));
+            Assert.Equal("PORT: Ошибка приема данных, таймаут истек (код ошибки: 1.3)", lossy.ErrorMessage);
+            lossy.Close();
             File.Delete(sent);
             File.Delete(received);
         }
@@ -242,8 +261,22 @@ namespace spiderprotocol.Tests
             {
                 for (int i = 0; i < 50 && !(File.Exists(folder + "/plc") && File.Exists(folder + "/tty1")); i++)
                     Thread.Sleep(100);
-                device.StartSerial(folder + "/plc");
                 Environment.SetEnvironmentVariable("COMPORT_PREFIX", folder + "/tty");
+
+                // Noise on the line, with no frame end, after the request: the bad-data error
+                using FileStream line = new FileStream(folder + "/plc", FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+                new Thread(() =>
+                {
+                    for (int ends = 0; ends < 2; )
+                        ends += line.ReadByte() == level2_slip.code.END ? 1 : 0;
+                    line.Write(Enumerable.Repeat((byte)0x55, 120).ToArray());
+                }) { IsBackground = true }.Start();
+                PLC_SPIDER_API noisy = Connect('u');
+                noisy.PortNum = 1;
+                Assert.Equal(-1, noisy.GetSpiderIntVar(100));
+                Assert.Equal("SLIP: Приняты некорректные данные (код ошибки: 1.4)", noisy.ErrorMessage);
+
+                device.StartSerial(folder + "/plc");
 
                 PLC_SPIDER_API plc = Connect('u');
                 plc.PortNum = 1;

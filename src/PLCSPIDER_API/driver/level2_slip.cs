@@ -162,7 +162,7 @@ namespace spiderprotocol
                                 if (!isFirstByteRead)
                                 {
                                     isRecvdata++;
-                                    continue;
+                                    break;
                                 }
 
                                 try
@@ -190,7 +190,7 @@ namespace spiderprotocol
                             if (!isFirstByteRead)
                             {
                                 isRecvdata++;
-                                continue;
+                                break;
                             }
                             else
                             {
