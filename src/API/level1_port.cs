@@ -144,7 +144,7 @@ namespace spiderprotocol
 
                 if ((sendBuffer[4] == 0x00) || (sendBuffer[4] == 0x16) || ((sendBuffer[4] >= 0x0A) && (sendBuffer[4] <= 0x13)))
                 {
-                    byte[,] receivedLanDatas = new byte[3000, 344];
+                    byte[,] receivedLanDatas = new byte[PLC_SPIDER_API.SIZESTR, PLC_SPIDER_API.SIZECOL];
                     int packetNumber = 0, packetCount = 0, readLength = 0;
                     byte[] readData = new byte[2048];
 
@@ -197,7 +197,7 @@ namespace spiderprotocol
                                         {
                                             packetCount = Math.Min(prN, receivedLanDatas.GetLength(0));
                                             packetNumber = 1;
-                                            if (readLength > 344) readLength = 344;
+                                            if (readLength > PLC_SPIDER_API.SIZECOL) readLength = PLC_SPIDER_API.SIZECOL;
                                             for (int j = 0; j < readLength; j++)
                                                 receivedLanDatas[0, j] = readData[j];
                                             firstPacketStored = true;
@@ -209,9 +209,9 @@ namespace spiderprotocol
                                         break;
                                 }
 
-                                if (!firstPacketStored && packetNumber <= 3000)
+                                if (!firstPacketStored && packetNumber <= PLC_SPIDER_API.SIZESTR)
                                 {
-                                    if (readLength > 344) readLength = 344;
+                                    if (readLength > PLC_SPIDER_API.SIZECOL) readLength = PLC_SPIDER_API.SIZECOL;
                                     for (int j = 0; j < readLength; j++)
                                         receivedLanDatas[packetNumber - 1, j] = readData[j];
                                 }
@@ -243,7 +243,7 @@ namespace spiderprotocol
                     for (int i = 0; i < packetCount && i < receivedLanDatas.GetLength(0) && idx < lanCapacity; i++)
                     {
                         PLC_SPIDER_API.receivedLanData[idx++] = 0xC0;
-                        for (int j = 11; j < 344 && idx < lanCapacity; j++)
+                        for (int j = 11; j < PLC_SPIDER_API.SIZECOL && idx < lanCapacity; j++)
                         {
                             PLC_SPIDER_API.receivedLanData[idx++] = receivedLanDatas[i, j];
                             if (receivedLanDatas[i, j] == 0xC0) break;

@@ -415,7 +415,7 @@ namespace spiderprotocol
             try
             {
                 _ErrorMessage = "ok";
-                address = lowlevel.GetIntValue(0, 0, 0x4);
+                address = lowlevel.GetIntValue(0, 0, PLK_address.reg_addressField);
 
             }
             catch (Exception excp)
@@ -441,8 +441,8 @@ namespace spiderprotocol
             try
             {
                 _ErrorMessage = "ok";
-                int tmpMAC = lowlevel.GetIntValue(0, 0, 0x14);
-                int tmpMAC2 = lowlevel.GetIntValue(0, 0, 0x15);
+                int tmpMAC = lowlevel.GetIntValue(0, 0, PLK_address.reg_fileMAC_H);
+                int tmpMAC2 = lowlevel.GetIntValue(0, 0, PLK_address.reg_fileMAC_L);
                 MAC = tmpMAC;
                 MAC <<= 32;
                 MAC += (uint)tmpMAC2;
@@ -1034,9 +1034,9 @@ namespace spiderprotocol
                 _ErrorMessage = "ok";
                 int value = 0;
                 if (isHigh)
-                    value = Convert.ToInt32(lowlevel.GetIntValue(0, 0, 5));
+                    value = Convert.ToInt32(lowlevel.GetIntValue(0, 0, PLK_address.reg_key_high));
                 else
-                    value = Convert.ToInt32(lowlevel.GetIntValue(0, 0, 6));
+                    value = Convert.ToInt32(lowlevel.GetIntValue(0, 0, PLK_address.reg_key_low));
                 return value;
             }
             catch (Exception excp)
@@ -1306,7 +1306,7 @@ namespace spiderprotocol
             try
             {
                 _ErrorMessage = "ok";
-                dateTime = lowlevel.GetDateTimeValue(0, 0, 0x3);
+                dateTime = lowlevel.GetDateTimeValue(0, 0, PLK_address.reg_time);
 
             }
             catch (Exception excp)

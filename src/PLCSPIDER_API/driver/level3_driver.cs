@@ -234,7 +234,7 @@ namespace spiderprotocol
         /// <returns></returns>
         byte[] PackGenerate(int DA, int FA, byte FC, byte SC, byte FIN, byte[] Data)
         {
-            byte[] Pack = new byte[Data.Length + 7];
+            byte[] Pack = new byte[Data.Length + PackByteAddress.HeadLenght];
 
             Pack[0] = Convert.ToByte(Convert.ToInt32(DA / 256));
             Pack[1] = Convert.ToByte(Convert.ToInt32(DA % 256));
@@ -242,9 +242,9 @@ namespace spiderprotocol
             Pack[2] = Convert.ToByte(Convert.ToInt32(FA / 256));
             Pack[3] = Convert.ToByte(Convert.ToInt32(FA % 256));
 
-            Pack[4] |= Convert.ToByte(FC << 6);
-            Pack[4] |= Convert.ToByte(SC << 4);
-            Pack[4] |= Convert.ToByte(FIN << 5);
+            Pack[PackByteAddress.OPTIONS] |= Convert.ToByte(FC << PackByteAddress.OPT_FC);
+            Pack[PackByteAddress.OPTIONS] |= Convert.ToByte(SC << PackByteAddress.OPT_SC);
+            Pack[PackByteAddress.OPTIONS] |= Convert.ToByte(FIN << PackByteAddress.OPT_FIN);
 
             for (int i = 0; i < Data.Length; i++)
             {
@@ -498,7 +498,7 @@ namespace spiderprotocol
                 var MD5 = System.Security.Cryptography.MD5.Create();
                 data = MD5.ComputeHash(data);
 
-                byte[] pack = PackGenerate(0, 0, 1, 1, 1, data);
+                byte[] pack = PackGenerate(0, 0, FunctionCode.write, SessionCode.open, FinCode.lastPack, data);
                 bool isRequestRight = false;
                 byte[] recvBuf;
 
@@ -516,7 +516,7 @@ namespace spiderprotocol
                     throw ex;
                 }
 
-                if ((recvBuf[4] & 0x10) != 0x10)
+                if ((recvBuf[PackByteAddress.OPTIONS] & 0x10) != 0x10)
                 {
                     PublicCode = new byte[recvBuf.Length - 5];
                     for (int i = 5; i <= recvBuf.Length - 1; i++)
@@ -596,7 +596,7 @@ namespace spiderprotocol
                     throw ex;
                 }
 
-                if ((recvBuf[4] & 0x10) == 0x10)
+                if ((recvBuf[PackByteAddress.OPTIONS] & 0x10) == 0x10)
                     throw new Exception("Сессия не закрылась!!!");
 
                 switch (recvBuf[PackByteAddress.OPTIONS] & 0x0F)
