@@ -89,8 +89,8 @@ namespace spiderprotocol
             if (PLC_SPIDER_API._PlcInterface == 'l' || PLC_SPIDER_API._PlcInterface == 's' || PLC_SPIDER_API._PlcInterface == 'p')
             {
                 byte[] dataToSend;
-                byte TransactionIdentifierLoByte = (byte)((PLC_SPIDER_API.modbusIdTransaction >> 8) & 0xFF);
-                byte TransactionIdentifierHiByte = (byte)((PLC_SPIDER_API.modbusIdTransaction >> 0) & 0xFF);
+                byte TransactionIdentifierHiByte = (byte)((PLC_SPIDER_API.modbusIdTransaction >> 8) & 0xFF);
+                byte TransactionIdentifierLoByte = (byte)((PLC_SPIDER_API.modbusIdTransaction >> 0) & 0xFF);
                 PLC_SPIDER_API.modbusIdTransaction++;
                 UInt16 lengthHiLoByte = (UInt16)(sendBuffer.Length + 4);
 
@@ -99,8 +99,8 @@ namespace spiderprotocol
                 else
                     dataToSend = new byte[sendBuffer.Length + 8 + 2 + 18];
 
-                dataToSend[0] = TransactionIdentifierLoByte;  //Доп. данные для протокола Modbus TCP
-                dataToSend[1] = TransactionIdentifierHiByte;
+                dataToSend[0] = TransactionIdentifierHiByte;  //Доп. данные для протокола Modbus TCP
+                dataToSend[1] = TransactionIdentifierLoByte;
                 dataToSend[2] = (byte)(0);
                 if (PLC_SPIDER_API._PlcInterface == 'l')
                     dataToSend[3] = (byte)(0);  
@@ -193,7 +193,7 @@ namespace spiderprotocol
                                     int prN = readData[8] * 256 + readData[9];
                                     if (packetNumber == 0)
                                     {
-                                        if ((readData[0] == TransactionIdentifierLoByte) && (readData[1] == TransactionIdentifierHiByte) && (prN != 0))
+                                        if ((readData[0] == TransactionIdentifierHiByte) && (readData[1] == TransactionIdentifierLoByte) && (prN != 0))
                                         {
                                             packetCount = Math.Min(prN, receivedLanDatas.GetLength(0));
                                             packetNumber = 1;
@@ -205,7 +205,7 @@ namespace spiderprotocol
                                         }
                                     }
                                     else
-                                        if ((readData[0] == TransactionIdentifierLoByte) && (readData[1] == TransactionIdentifierHiByte) && (prN == packetNumber))
+                                        if ((readData[0] == TransactionIdentifierHiByte) && (readData[1] == TransactionIdentifierLoByte) && (prN == packetNumber))
                                         break;
                                 }
 
@@ -282,8 +282,8 @@ namespace spiderprotocol
                                     if (readLength > 18)
                                         readLength -= 18;
 
-                                if (readData[0] == TransactionIdentifierLoByte)
-                                    if (readData[1] == TransactionIdentifierHiByte)
+                                if (readData[0] == TransactionIdentifierHiByte)
+                                    if (readData[1] == TransactionIdentifierLoByte)
                                         if ((readData[8] * 256 + readData[9]) == 1)
                                             if 
                                             (
