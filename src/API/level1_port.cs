@@ -101,17 +101,17 @@ namespace spiderprotocol
 
                 dataToSend[0] = TransactionIdentifierHiByte;  //Доп. данные для протокола Modbus TCP
                 dataToSend[1] = TransactionIdentifierLoByte;
-                dataToSend[2] = (byte)(0);
+                dataToSend[2] = 0;
                 if (PLC_SPIDER_API._PlcInterface == 'l')
-                    dataToSend[3] = (byte)(0);  
+                    dataToSend[3] = 0;  
                 else
-                    dataToSend[3] = (byte)(0x4D); //Доп. данные для протокола IP
+                    dataToSend[3] = 0x4D; //Доп. данные для протокола IP
                 dataToSend[4] = (byte)((lengthHiLoByte >> 8) & 0xFF);
                 dataToSend[5] = (byte)((lengthHiLoByte >> 0) & 0xFF);
-                dataToSend[6] = (byte)(0x01);
-                dataToSend[7] = (byte)(0x00);
-                dataToSend[8] = (byte)(0x00);
-                dataToSend[9] = (byte)(0x00);
+                dataToSend[6] = 0x01;
+                dataToSend[7] = 0x00;
+                dataToSend[8] = 0x00;
+                dataToSend[9] = 0x00;
 
                 for (int i = 0; i < sendBuffer.Length; i++)
                     dataToSend[i + 10] = sendBuffer[i];
@@ -125,11 +125,11 @@ namespace spiderprotocol
                     int j = sendBuffer.Length + 10;
                     for (int i = 0; i < 16; i++, j++)
                         dataToSend[j] = PLC_SPIDER_API._AccountMD5[i];
-                    dataToSend[j + 0] = (byte)(0x55);
+                    dataToSend[j + 0] = 0x55;
                     if (PLC_SPIDER_API._PlcInterface == 'p')
-                        dataToSend[j + 1] = (byte)(0x50);
+                        dataToSend[j + 1] = 0x50;
                     else
-                        dataToSend[j + 1] = (byte)(0x53);
+                        dataToSend[j + 1] = 0x53;
                 }
 
                 if ((dataToSend.Length == (20)) && (dataToSend[13] == 5) && (dataToSend[14] == 0xDA))
@@ -154,8 +154,8 @@ namespace spiderprotocol
                         //Номер пакета
                         if (packetNumber == 0)
                         {
-                            dataToSend[8] = (byte)(0xFF);
-                            dataToSend[9] = (byte)(0xFF);
+                            dataToSend[8] = 0xFF;
+                            dataToSend[9] = 0xFF;
                         }
                         else
                         {

@@ -3,7 +3,7 @@ namespace spiderprotocol
     public class Crc16
     {
         ushort[] table = new ushort[256];
-        const ushort polynomial = (ushort)0xA001;
+        const ushort polynomial = 0xA001;
         public Crc16()
         {
             ushort value;

@@ -348,7 +348,7 @@ namespace spiderprotocol
             try
             {
                 _ErrorMessage = "ok";
-                ret = Convert.ToInt32(lowlevel.GetIntValue(PLK_address.PLK, PLK_address.reg_state, 1));
+                ret = lowlevel.GetIntValue(PLK_address.PLK, PLK_address.reg_state, 1);
 
             }
             catch (Exception excp)
@@ -1034,9 +1034,9 @@ namespace spiderprotocol
                 _ErrorMessage = "ok";
                 int value = 0;
                 if (isHigh)
-                    value = Convert.ToInt32(lowlevel.GetIntValue(0, 0, PLK_address.reg_key_high));
+                    value = lowlevel.GetIntValue(0, 0, PLK_address.reg_key_high);
                 else
-                    value = Convert.ToInt32(lowlevel.GetIntValue(0, 0, PLK_address.reg_key_low));
+                    value = lowlevel.GetIntValue(0, 0, PLK_address.reg_key_low);
                 return value;
             }
             catch (Exception excp)

@@ -113,8 +113,8 @@ namespace spiderprotocol
         {
             byte[][] arr = new byte[1][];
             arr[0] = new byte[2];
-            arr[0][0] = Convert.ToByte(Convert.ToInt16(value / 256));
-            arr[0][1] = Convert.ToByte(Convert.ToInt16(value % 256));
+            arr[0][0] = Convert.ToByte(value / 256);
+            arr[0][1] = Convert.ToByte(value % 256);
             return arr;
         }
 
@@ -133,9 +133,7 @@ namespace spiderprotocol
             }
 
             Crc16 crc16 = new Crc16();
-            byte[] crc = crc16.ComputeChecksumBytes(Vbuffer);
-
-            return crc;
+            return crc16.ComputeChecksumBytes(Vbuffer);
         }
 
         /// <summary>
@@ -236,11 +234,11 @@ namespace spiderprotocol
         {
             byte[] Pack = new byte[Data.Length + PackByteAddress.HeadLenght];
 
-            Pack[0] = Convert.ToByte(Convert.ToInt32(DA / 256));
-            Pack[1] = Convert.ToByte(Convert.ToInt32(DA % 256));
+            Pack[0] = Convert.ToByte(DA / 256);
+            Pack[1] = Convert.ToByte(DA % 256);
 
-            Pack[2] = Convert.ToByte(Convert.ToInt32(FA / 256));
-            Pack[3] = Convert.ToByte(Convert.ToInt32(FA % 256));
+            Pack[2] = Convert.ToByte(FA / 256);
+            Pack[3] = Convert.ToByte(FA % 256);
 
             Pack[PackByteAddress.OPTIONS] |= Convert.ToByte(FC << PackByteAddress.OPT_FC);
             Pack[PackByteAddress.OPTIONS] |= Convert.ToByte(SC << PackByteAddress.OPT_SC);
@@ -471,9 +469,7 @@ namespace spiderprotocol
 
             var result = Request(PackGenerate(0xFFFF, (((numbBytes & 0xF0) << 4) + (numbBytes & 0x0F)), FunctionCode.read, SessionCode.open, FinCode.lastPack, newData));
 
-            var recevData = result[0];
-
-            return recevData;
+            return result[0];
 
         }
 
@@ -678,10 +674,10 @@ namespace spiderprotocol
             }
 
             int result = 0;
-            result |= (Convert.ToInt32(Convert.ToInt32(buffer[0][0]) << 24));
-            result |= (Convert.ToInt32((Convert.ToInt32(buffer[0][1]) << 16) & (0x00FF0000)));
-            result |= (Convert.ToInt32((Convert.ToInt32(buffer[0][2]) << 8) & (0x0000FF00)));
-            result |= (Convert.ToInt32((Convert.ToInt32(buffer[0][3])) & (0x000000FF)));
+            result |= buffer[0][0] << 24;
+            result |= (buffer[0][1] << 16) & 0x00FF0000;
+            result |= (buffer[0][2] << 8) & 0x0000FF00;
+            result |= buffer[0][3] & 0x000000FF;
 
             return result;
         }
@@ -750,7 +746,7 @@ namespace spiderprotocol
             fltbuffer[2] = buffer[0][1];
             fltbuffer[3] = buffer[0][0];
 
-            return Convert.ToDouble(BitConverter.ToSingle(fltbuffer, 0));
+            return BitConverter.ToSingle(fltbuffer, 0);
         }
 
         /// <summary>
