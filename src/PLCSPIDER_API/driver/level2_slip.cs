@@ -126,7 +126,7 @@ namespace spiderprotocol
             ArrayList recvData = new ArrayList();
 
             bool isFirstByteRead = false;
-            int isRecvdata = 0;
+            int numbBytesBeforeFrame = 0;
 
             if (PLC_SPIDER_API._PlcInterface == 'u')
             {
@@ -161,7 +161,7 @@ namespace spiderprotocol
                             {
                                 if (!isFirstByteRead)
                                 {
-                                    isRecvdata++;
+                                    numbBytesBeforeFrame++;
                                     break;
                                 }
 
@@ -189,7 +189,7 @@ namespace spiderprotocol
                         default:
                             if (!isFirstByteRead)
                             {
-                                isRecvdata++;
+                                numbBytesBeforeFrame++;
                                 break;
                             }
                             else
@@ -198,7 +198,7 @@ namespace spiderprotocol
                             }
                             break;
                     }
-                    if (isRecvdata == 100)
+                    if (numbBytesBeforeFrame == 100)
                         break;
                 }
                 throw new Exception("SLIP: Приняты некорректные данные (код ошибки: 1.4)");
@@ -243,7 +243,7 @@ namespace spiderprotocol
                             {
                                 if (!isFirstByteRead)
                                 {
-                                    isRecvdata++;
+                                    numbBytesBeforeFrame++;
                                     continue;
                                 }
 
@@ -272,7 +272,7 @@ namespace spiderprotocol
                         default:
                             if (!isFirstByteRead)
                             {
-                                isRecvdata++;
+                                numbBytesBeforeFrame++;
                             }
                             else
                             {
