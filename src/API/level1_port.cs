@@ -235,7 +235,7 @@ namespace spiderprotocol
                             throw new Exception("PORT: Ошибка приема данных, таймаут истек (код ошибки: 1.3)");
 
                         packetNumber++;
-                    } while ((packetNumber <= packetCount) && (!bExit));
+                    } while (packetNumber <= packetCount);
 
                     //Сделаем все одним пакетом
                     int idx = 0;
